@@ -29,7 +29,7 @@ namespace VisionOAuthManaged
             // memory. Every other member checks CacheFilePath and does nothing when it is empty.
             if (String.IsNullOrEmpty(filePath))
             {
-                Logger.LogMessage(Logger.LogLevel.warning, "FileCache null cache file path");
+                Logger.LogMessage(Logger.LogLevel.Warning, "FileCache null cache file path");
                 return;
             }
 
@@ -57,7 +57,7 @@ namespace VisionOAuthManaged
                 }
                 catch (CryptographicException ce)
                 {
-                    Logger.LogMessage(Logger.LogLevel.error, ce.Message);
+                    Logger.LogMessage(Logger.LogLevel.Error, ce.Message);
 
                     // A CryptographicException means the cache file is likely corrupt.
                     // We want to eat the exception and overwrite the corrupt cache.
@@ -88,7 +88,7 @@ namespace VisionOAuthManaged
         {
             if (String.IsNullOrEmpty(CacheFilePath))
             {
-                Logger.LogMessage(Logger.LogLevel.warning, "FileCache::Clear null cache file path");
+                Logger.LogMessage(Logger.LogLevel.Warning, "FileCache::Clear null cache file path");
                 return;
             }
 
@@ -113,7 +113,7 @@ namespace VisionOAuthManaged
         {
             if (String.IsNullOrEmpty(CacheFilePath))
             {
-                Logger.LogMessage(Logger.LogLevel.warning, "FileCache::BeforeAccessNotification null cache file path");
+                Logger.LogMessage(Logger.LogLevel.Warning, "FileCache::BeforeAccessNotification null cache file path");
                 return;
             }
 
@@ -147,7 +147,7 @@ namespace VisionOAuthManaged
         {
             if (String.IsNullOrEmpty(CacheFilePath))
             {
-                Logger.LogMessage(Logger.LogLevel.warning, "FileCache::AfterAccessNotification null cache file path");
+                Logger.LogMessage(Logger.LogLevel.Warning, "FileCache::AfterAccessNotification null cache file path");
                 return;
             }
 

@@ -184,7 +184,7 @@ namespace VisionOAuthManaged
                     }
                     else
                     {
-                        Logger.LogMessage(Logger.LogLevel.error, e.Message);
+                        Logger.LogMessage(Logger.LogLevel.Error, e.Message);
                      }
                 }
             }
@@ -264,7 +264,7 @@ namespace VisionOAuthManaged
                 {
                     // Returning null here lets AuthenticateAsync fall back to the interactive
                     // prompt.
-                    Logger.LogMessage(Logger.LogLevel.error, ex.Message);
+                    Logger.LogMessage(Logger.LogLevel.Error, ex.Message);
                 }
                 //user likely doesn't have network connectivity
                 else if (ex.ErrorCode == "network_not_available")
@@ -279,7 +279,7 @@ namespace VisionOAuthManaged
             }
             catch (System.Net.Http.HttpRequestException hre)
             {
-                Logger.LogMessage(Logger.LogLevel.error, hre.Message);
+                Logger.LogMessage(Logger.LogLevel.Error, hre.Message);
                 // Only an HttpRequestException that wraps a WebException counts as a network
                 // error. Any other returns null and leads to the prompt.
                 if (hre.InnerException is System.Net.WebException)
