@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Usage: stubs/run.sh COMMAND...
-# Builds the native stand-ins and Security.sln, then runs COMMAND with the stand-ins loaded and
-# exits with its status.
+# Builds the native stand-ins and Security.sln, starts the sign-in stand-in, then runs COMMAND with
+# the stand-ins in place and exits with its status.
 set -e
 stubs=$(cd "$(dirname "$0")" && pwd)
 out=$stubs/out
@@ -10,7 +10,38 @@ cc -shared -fPIC -o "$out/libVisionBoostLogger.so" "$stubs/VisionBoostLogger.c"
 cc -shared -fPIC -o "$out/libwininet.so" "$stubs/wininet.c"
 dotnet build "$stubs/../Security.sln" -v q -nologo
 
+# Once: a local certificate authority, trusted by Mono, and a certificate for both hosts.
+if [ ! -f "$out/server.pfx" ]; then
+    (
+        cd "$out"
+        openssl req -x509 -newkey rsa:2048 -nodes -days 365 -subj "/CN=SignInStandIn CA" -keyout ca.key -out ca.crt
+        openssl req -newkey rsa:2048 -nodes -subj "/CN=login.microsoftonline.com" -keyout server.key -out server.csr
+        printf 'subjectAltName=DNS:login.microsoftonline.com,DNS:graph.windows.net\n' > server.ext
+        openssl x509 -req -days 365 -in server.csr -CA ca.crt -CAkey ca.key -CAcreateserial -extfile server.ext -out server.crt
+        cert-sync --user ca.crt
+        openssl pkcs12 -export -inkey server.key -in server.crt -passout pass: -out server.pfx \
+            -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1
+    ) > "$out/certificates.log" 2>&1
+fi
+
+mono "$stubs/SignInStandIn/bin/Debug/net48/SignInStandIn.exe" 0 "$stubs/SignInStandIn/users.json" "$out/server.pfx" > "$out/signin.log" 2>&1 &
+standin=$!
+for _ in $(seq 100); do
+    port=$(sed -n 's/^listening on 127\.0\.0\.1://p' "$out/signin.log")
+    [ -n "$port" ] && break
+    sleep 0.1
+done
+if [ -z "$port" ]; then
+    cat "$out/signin.log"
+    kill $standin
+    exit 1
+fi
+
 export LD_LIBRARY_PATH=$out${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}
 export VISION_LOG_FILE=${VISION_LOG_FILE:-$out/vision.log}
+export http_proxy=http://127.0.0.1:$port https_proxy=http://127.0.0.1:$port no_proxy=localhost,127.0.0.1
 set +e
 "$@"
+status=$?
+kill $standin
+exit $status
