@@ -24,7 +24,7 @@ if [ ! -f "$out/server.pfx" ]; then
     ) > "$out/certificates.log" 2>&1
 fi
 
-mono "$stubs/SignInStandIn/bin/Debug/net48/SignInStandIn.exe" 0 "$stubs/SignInStandIn/users.json" "$out/server.pfx" > "$out/signin.log" 2>&1 &
+mono "$stubs/SignInStandIn/bin/Debug/net48/SignInStandIn.exe" 0 "$stubs/SignInStandIn/users.json" "$out/server.pfx" "$out/refresh-tokens.txt" > "$out/signin.log" 2>&1 &
 standin=$!
 for _ in $(seq 100); do
     port=$(sed -n 's/^listening on 127\.0\.0\.1://p' "$out/signin.log")

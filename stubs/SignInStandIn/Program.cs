@@ -2,7 +2,8 @@
 // (graph.windows.net), so that VisionOAuth can run on a machine that reaches neither. It is an
 // HTTP proxy on loopback: a CONNECT to one of the two hosts is answered, then served over TLS as
 // that host, with users from a directory file. Not part of the libraries.
-// Usage: SignInStandIn PORT DIRECTORY_JSON CERTIFICATE_PFX (port 0 takes a free one)
+// Usage: SignInStandIn PORT DIRECTORY_JSON CERTIFICATE_PFX REFRESH_TOKENS_FILE (port 0 takes a free
+// one; the file keeps the refresh tokens it issued from one run to the next)
 namespace SignInStandIn
 {
     using System;
@@ -42,6 +43,7 @@ namespace SignInStandIn
 
         static Directory directory;
         static X509Certificate2 certificate;
+        static string refreshTokensFile;
         static readonly ConcurrentDictionary<string, Tuple<User, DateTimeOffset>> accessTokens = new ConcurrentDictionary<string, Tuple<User, DateTimeOffset>>();
         static readonly ConcurrentDictionary<string, User> refreshTokens = new ConcurrentDictionary<string, User>();
 
@@ -49,6 +51,12 @@ namespace SignInStandIn
         {
             directory = JsonConvert.DeserializeObject<Directory>(File.ReadAllText(args[1]));
             certificate = new X509Certificate2(args[2], "");
+            refreshTokensFile = args[3];
+            foreach (var issued in File.Exists(refreshTokensFile) ? File.ReadAllLines(refreshTokensFile) : new string[0])
+            {
+                var parts = issued.Split(' ');
+                refreshTokens[parts[0]] = directory.Users.FirstOrDefault(u => u.ObjectId == parts[1]);
+            }
             var listener = new TcpListener(IPAddress.Loopback, int.Parse(args[0]));
             listener.Start();
             Console.WriteLine("listening on " + listener.LocalEndpoint);
@@ -162,6 +170,10 @@ namespace SignInStandIn
             var refreshToken = Guid.NewGuid().ToString("N") + Guid.NewGuid().ToString("N");
             accessTokens[accessToken] = Tuple.Create(user, expiresOn);
             refreshTokens[refreshToken] = user;
+            lock (refreshTokens)
+            {
+                File.AppendAllText(refreshTokensFile, refreshToken + " " + user.ObjectId + "\n");
+            }
 
             var claims = new JObject
             {
