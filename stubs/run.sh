@@ -10,19 +10,20 @@ cc -shared -fPIC -o "$out/libVisionBoostLogger.so" "$stubs/VisionBoostLogger.c"
 cc -shared -fPIC -o "$out/libwininet.so" "$stubs/wininet.c"
 dotnet build "$stubs/../Security.sln" -v q -nologo
 
-# Once: a local certificate authority, trusted by Mono, and a certificate for both hosts.
+# Once: a local certificate authority and a certificate for both hosts. The authority's name is
+# unique, as the user's trust store keeps one authority of a name. Each run: Mono trusts it.
 if [ ! -f "$out/server.pfx" ]; then
     (
         cd "$out"
-        openssl req -x509 -newkey rsa:2048 -nodes -days 365 -subj "/CN=SignInStandIn CA" -keyout ca.key -out ca.crt
+        openssl req -x509 -newkey rsa:2048 -nodes -days 365 -subj "/CN=SignInStandIn CA $(date +%s%N)" -keyout ca.key -out ca.crt
         openssl req -newkey rsa:2048 -nodes -subj "/CN=login.microsoftonline.com" -keyout server.key -out server.csr
         printf 'subjectAltName=DNS:login.microsoftonline.com,DNS:graph.windows.net\n' > server.ext
         openssl x509 -req -days 365 -in server.csr -CA ca.crt -CAkey ca.key -CAcreateserial -extfile server.ext -out server.crt
-        cert-sync --user ca.crt
         openssl pkcs12 -export -inkey server.key -in server.crt -passout pass: -out server.pfx \
             -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1
     ) > "$out/certificates.log" 2>&1
 fi
+cert-sync --user "$out/ca.crt" >> "$out/certificates.log" 2>&1
 
 mono "$stubs/SignInStandIn/bin/Debug/net48/SignInStandIn.exe" 0 "$stubs/SignInStandIn/users.json" "$out/server.pfx" "$out/refresh-tokens.txt" > "$out/signin.log" 2>&1 &
 standin=$!
