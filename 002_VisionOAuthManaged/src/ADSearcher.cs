@@ -35,6 +35,5 @@ namespace VisionOAuthManaged
             }
             return null;
         }
-
     }
 }
