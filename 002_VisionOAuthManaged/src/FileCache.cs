@@ -22,24 +22,24 @@ namespace VisionOAuthManaged
         /// <summary>
         /// Constructor
         /// </summary>
-        /// <param name="filePath">The directory in which the cache file is stored</param>
-        public FileCache(string filePath)
+        /// <param name="directoryPath">The directory in which the cache file is stored</param>
+        public FileCache(string directoryPath)
         {
             // With no path, the notification hooks are never attached and the cache lives only in
             // memory. Every other member checks CacheFilePath and does nothing when it is empty.
-            if (String.IsNullOrEmpty(filePath))
+            if (String.IsNullOrEmpty(directoryPath))
             {
                 Logger.LogMessage(Logger.LogLevel.Warning, "FileCache null cache file path");
                 return;
             }
 
-            if (!Directory.Exists(filePath))
+            if (!Directory.Exists(directoryPath))
             {
-                Directory.CreateDirectory(filePath);
+                Directory.CreateDirectory(directoryPath);
             }
 
 
-            CacheFilePath = Path.Combine(filePath, "TokenCache.dat");
+            CacheFilePath = Path.Combine(directoryPath, "TokenCache.dat");
             AfterAccess = AfterAccessNotification;
             BeforeAccess = BeforeAccessNotification;
             lock (FileLock)
